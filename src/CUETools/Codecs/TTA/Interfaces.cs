@@ -1,0 +1,226 @@
+using System;
+using System.ComponentModel;
+using System.Runtime.InteropServices;
+using System.IO;
+using CUETools.Codecs;
+using Newtonsoft.Json;
+
+namespace CUETools.Codecs.TTA
+{
+    /// <summary>
+    /// Opt-in serialization: only members marked for JSON are written, and none of these properties
+    /// are.
+    /// </summary>
+    [JsonObject(MemberSerialization.OptIn)]
+    public class DecoderSettings : IAudioDecoderSettings
+    {
+        public DecoderSettings()
+        {
+        }
+
+        [Browsable(false)]
+        public virtual string Name
+        {
+            get
+            {
+                return "ttalib";
+            }
+        }
+
+        [Browsable(false)]
+        public virtual string Extension
+        {
+            get
+            {
+                return "tta";
+            }
+        }
+
+        [Browsable(false)]
+        public virtual Type DecoderType
+        {
+            get
+            {
+                Type result = typeof(AudioDecoder);
+                GC.KeepAlive(this);
+                return result;
+            }
+        }
+
+        [Browsable(false)]
+        public virtual int Priority
+        {
+            get
+            {
+                return 2;
+            }
+        }
+
+        public virtual IAudioDecoderSettings Clone()
+        {
+            // Shallow copy; this type declares no fields, so the clone shares no state with the
+            // original.
+            return (IAudioDecoderSettings)MemberwiseClone();
+        }
+    }
+
+    public class AudioDecoder : IAudioSource, IDisposable
+    {
+        private long _sampleCount;
+
+        private long _sampleOffset;
+
+        private AudioPCMConfig pcm;
+
+        private int[,] _sampleBuffer;
+
+        private byte[] _readBuffer;
+
+        private string _path;
+
+        private Stream _IO;
+
+        private int _bufferOffset;
+
+        private int _bufferLength;
+
+        private unsafe TTALib.TTAReader* _ttaReader;
+
+        private DecoderSettings m_settings;
+
+        private void ReleaseOnFinalize()
+        {
+            Close();
+        }
+
+        public virtual AudioPCMConfig PCM
+        {
+            get
+            {
+                return pcm;
+            }
+        }
+
+        public virtual TimeSpan Duration
+        {
+            get
+            {
+                TimeSpan result;
+                // A negative length yields a zero TimeSpan rather than a negative duration.
+                if (Length < 0)
+                {
+                    result = default(TimeSpan);
+                }
+                else
+                {
+                    // Converted to double first so the division keeps fractions: 66150 samples at
+                    // 44100 Hz give 1.5 seconds.
+                    double lengthT = Length;
+                    result = TimeSpan.FromSeconds(lengthT / PCM.SampleRate);
+                }
+
+                GC.KeepAlive(this);
+                return result;
+            }
+        }
+
+        public virtual long Length
+        {
+            get
+            {
+                return _sampleCount;
+            }
+        }
+
+        public virtual long Position
+        {
+            get
+            {
+                // Samples already handed out are those decoded up to _sampleOffset minus what is
+                // still unread in the buffer. Example: offset 600, buffer length 200, buffer
+                // offset 50 gives 450.
+                long result = _sampleOffset - _bufferLength + _bufferOffset;
+                return result;
+            }
+            set
+            {
+                _sampleOffset = value;
+                _bufferOffset = 0;
+                _bufferLength = 0;
+                throw new Exception("Unable to seek.");
+            }
+        }
+
+        public virtual string Path
+        {
+            get
+            {
+                return _path;
+            }
+        }
+
+        public virtual long Remaining
+        {
+            get
+            {
+                // Equals Length minus Position. With 1000 samples and the Position example of 450,
+                // 550 remain.
+                return _bufferLength - _bufferOffset - _sampleOffset + _sampleCount;
+            }
+        }
+
+        public virtual unsafe void Close()
+        {
+            // Each resource is destroyed and its field cleared, so calling Close again, from
+            // Dispose or ReleaseOnFinalize, does nothing.
+            TTALib.TTAReader* ttaReader = _ttaReader;
+            if (ttaReader != null)
+            {
+                TTALib.TTAReader* ptr = ttaReader;
+                // The reader's destructor runs before its memory is released.
+                Module1.TTAReaderDestruct(ptr);
+                Module1.delete(ptr, 107uL);
+                _ttaReader = null;
+            }
+
+            Stream iO = _IO;
+            if (iO != null)
+            {
+                iO.Close();
+                _IO = null;
+            }
+        }
+
+        public virtual IAudioDecoderSettings Settings
+        {
+            get
+            {
+                return m_settings;
+            }
+        }
+
+        private int SamplesInBuffer
+        {
+            get
+            {
+                return _bufferLength - _bufferOffset;
+            }
+        }
+
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        {
+            // Dispose(false) releases nothing here.
+            if (disposing)
+            {
+                Close();
+            }
+        }
+
+        public void Dispose()
+        {
+            Dispose(disposing: true);
+            GC.SuppressFinalize(this);
+            GC.KeepAlive(this);
+        }
+    }
+}
