@@ -75,129 +75,113 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern void* EncodePointer(void* _Ptr);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("ttalib")]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern TTALib.TTAWriter* TTAWriterConstruct(TTALib.TTAWriter* p0, void* p1, int p2, ushort p3, ushort p4, ushort p5, uint p6, uint p7);
 
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("ttalib")]
     internal unsafe static extern void TTAWriterDestruct(TTALib.TTAWriter* p0);
 
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("ttalib")]
     [return: MarshalAs(UnmanagedType.U1)]
     internal unsafe static extern bool TTAWriterProcess(TTALib.TTAWriter* p0, int* p1, int p2);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("ttalib")]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern TTALib.TTAReader* TTAReaderConstruct(TTALib.TTAReader* p0, void* p1);
 
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("ttalib")]
     internal unsafe static extern void TTAReaderDestruct(TTALib.TTAReader* p0);
 
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("ttalib")]
     internal unsafe static extern int TTAReaderGetBlock(TTALib.TTAReader* p0, int** p1);
 
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [DllImport("", ExactSpelling = false, SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "")]
+    [DllImport("msvcrt.dll", ExactSpelling = false, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern int __CxxQueryExceptionSize();
 
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [DllImport("", ExactSpelling = false, SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "")]
+    [DllImport("msvcrt.dll", ExactSpelling = false, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern int __CxxDetectRethrow(void* p0);
 
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", ExactSpelling = false, SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "")]
+    [DllImport("msvcrt.dll", ExactSpelling = false, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     internal unsafe static extern void __CxxUnregisterExceptionObject(void* p0, int p1);
 
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [DllImport("", ExactSpelling = false, SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "")]
+    [DllImport("msvcrt.dll", ExactSpelling = false, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern int __CxxExceptionFilter(void* p0, void* p1, int p2, void* p3);
 
-    [DllImport("", ExactSpelling = false, SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "")]
+    [DllImport("msvcrt.dll", ExactSpelling = false, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     internal unsafe static extern void __ExceptionPtrDestroy(void* p0);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("ttalib")]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern void delete(void* p0, ulong p1);
 
-    [DllImport("", ExactSpelling = false, SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "")]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("msvcrt.dll", ExactSpelling = false, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern void __std_exception_copy(__std_exception_data* p0, __std_exception_data* p1);
 
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [DllImport("", ExactSpelling = false, SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "")]
+    [DllImport("msvcrt.dll", ExactSpelling = false, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     internal unsafe static extern void __ExceptionPtrCopy(void* p0, void* p1);
 
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("ttalib")]
     internal unsafe static extern void* @new(ulong p0);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", ExactSpelling = false, SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "")]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("msvcrt.dll", ExactSpelling = false, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     internal unsafe static extern int __CxxRegisterExceptionObject(void* p0, void* p1);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("msvcrt.dll")]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern void DeleteArray(void* p0, ulong p1);
 
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [DllImport("", ExactSpelling = false, SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "")]
+    [DllImport("msvcrt.dll", ExactSpelling = false, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe static extern void __std_exception_destroy(__std_exception_data* p0);
 
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("msvcrt.dll")]
     internal unsafe static extern void* _getFiberPtrId();
 
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [DllImport("", ExactSpelling = false, SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "")]
+    [DllImport("msvcrt.dll", ExactSpelling = false, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void _cexit();
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", ExactSpelling = false, SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "")]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("KERNEL32.dll", ExactSpelling = false, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     internal static extern void Sleep(uint p0);
 
-    [DllImport("", ExactSpelling = false, SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "")]
+    [DllImport("msvcrt.dll", ExactSpelling = false, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     internal static extern void abort();
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("msvcrt.dll")]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void __security_init_cookie();
 
-    [DllImport("", ExactSpelling = false, SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "")]
+    [DllImport("msvcrt.dll", ExactSpelling = false, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     internal unsafe static extern int __FrameUnwindFilter(_EXCEPTION_POINTERS* p0);
 
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [DllImport("", ExactSpelling = false, SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "")]
+    [DllImport("msvcrt.dll", ExactSpelling = false, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     internal unsafe static extern void** __current_exception_context();
 
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [DllImport("", ExactSpelling = false, SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "")]
+    [DllImport("msvcrt.dll", ExactSpelling = false, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void terminate();
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", ExactSpelling = false, SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "")]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("msvcrt.dll", ExactSpelling = false, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     internal unsafe static extern void** __current_exception();
 
     internal static unsafe void* PlacementAllocate(ulong __unnamed000, void* _Where, __clr_placement_new_t __unnamed002)
