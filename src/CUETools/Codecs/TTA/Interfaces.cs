@@ -88,6 +88,26 @@ namespace CUETools.Codecs.TTA
 
         private DecoderSettings m_settings;
 
+        public unsafe AudioDecoder(DecoderSettings settings, string path, Stream IO)
+        {
+            m_settings = settings;
+            _path = path;
+            _IO = IO ?? new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
+            _ttaReader = (TTALib.TTAReader*)Module1.@new(107uL);
+            void* handle = ((FileStream)_IO).SafeFileHandle.DangerousGetHandle().ToPointer();
+            if (Module1.TTAReaderConstruct(_ttaReader, handle) == null)
+            {
+                // Not constructed, so there is no destructor to run: only the memory is released.
+                Module1.delete(_ttaReader, 107uL);
+                _ttaReader = null;
+                Close();
+                throw new Exception("Invalid TTA file.");
+            }
+
+            pcm = new AudioPCMConfig(_ttaReader->BitsPerSample, _ttaReader->NumChannels, (int)_ttaReader->SampleRate);
+            _sampleCount = _ttaReader->DataLength;
+        }
+
         private void ReleaseOnFinalize()
         {
             Close();
@@ -189,6 +209,46 @@ namespace CUETools.Codecs.TTA
                 iO.Close();
                 _IO = null;
             }
+        }
+
+        public virtual unsafe int Read(AudioBuffer buffer, int maxLength)
+        {
+            buffer.Prepare(this, maxLength);
+            int channels = pcm.ChannelCount;
+            int offset = 0;
+            while (offset < buffer.Length)
+            {
+                if (SamplesInBuffer == 0)
+                {
+                    int* block;
+                    int count = Module1.TTAReaderGetBlock(_ttaReader, &block);
+                    if (count <= 0)
+                    {
+                        throw new Exception("An error occurred while decoding.");
+                    }
+
+                    if (_sampleBuffer == null || _sampleBuffer.GetLength(0) < count)
+                    {
+                        _sampleBuffer = new int[count, channels];
+                    }
+
+                    fixed (int* samples = &_sampleBuffer[0, 0])
+                    {
+                        Buffer.MemoryCopy(block, samples, _sampleBuffer.Length * 4L, count * channels * 4L);
+                    }
+
+                    _bufferOffset = 0;
+                    _bufferLength = count;
+                    _sampleOffset += count;
+                }
+
+                int chunk = Math.Min(SamplesInBuffer, buffer.Length - offset);
+                Array.Copy(_sampleBuffer, _bufferOffset * channels, buffer.Samples, offset * channels, chunk * channels);
+                _bufferOffset += chunk;
+                offset += chunk;
+            }
+
+            return buffer.Length;
         }
 
         public virtual IAudioDecoderSettings Settings
