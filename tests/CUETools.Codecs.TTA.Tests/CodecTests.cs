@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.CompilerServices;
 using CUETools.Codecs;
 using CUETools.Codecs.TTA;
 using Newtonsoft.Json;
@@ -44,6 +45,31 @@ public class CodecTests
         Assert.Equal("Unable to seek.", Assert.Throws<Exception>(() => decoder.Position = 0).Message);
         decoder.Close();
         decoder.Close();
+    }
+
+    sealed class WatchedStream : FileStream
+    {
+        public static bool Closed;
+
+        public WatchedStream(string path) : base(path, FileMode.Open, FileAccess.Read, FileShare.Read) { }
+
+        protected override void Dispose(bool disposing)
+        {
+            Closed |= disposing;
+            base.Dispose(disposing);
+        }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    static void OpenAndDrop(string path) => new AudioDecoder(new DecoderSettings(), path, new WatchedStream(path));
+
+    [Fact]
+    public void ReleasesADroppedDecoder()
+    {
+        OpenAndDrop(DataPath("stereo16.tta"));
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
+        Assert.True(WatchedStream.Closed);
     }
 
     [Fact]

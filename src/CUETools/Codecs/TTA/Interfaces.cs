@@ -267,12 +267,20 @@ namespace CUETools.Codecs.TTA
             }
         }
 
+        ~AudioDecoder()
+        {
+            Dispose(disposing: false);
+        }
+
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            // Dispose(false) releases nothing here.
             if (disposing)
             {
                 Close();
+            }
+            else
+            {
+                ReleaseOnFinalize();
             }
         }
 
