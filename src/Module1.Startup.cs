@@ -9,19 +9,19 @@ using c;
 internal partial class Module1
 {
     /// <summary>The module's live instances; the unload that brings it to 0 shuts down.</summary>
-    internal static int ho;
+    internal static int LoadCount;
 
     /// <summary>Loading has finished.</summary>
-    internal static bool hl;
+    internal static bool ModuleLoaded;
 
     /// <summary>The per-process part is started.</summary>
-    internal static bool hn;
+    internal static bool PerProcessInitialized;
 
     /// <summary>The native runtime is started.</summary>
-    internal static bool ht;
+    internal static bool NativeInitialized;
 
     /// <summary>This module started the native runtime, so its shutdown calls _cexit.</summary>
-    internal static bool hq;
+    internal static bool NativeStartedByModule;
 
     internal static __scrt_native_startup_state __scrt_current_native_startup_state;
 
@@ -30,13 +30,13 @@ internal partial class Module1
 
     /// <summary>The per-process exit list: begin and end, both stored encoded, and capacity.</summary>
     [FixedAddressValueType]
-    internal unsafe static delegate*<void>* jx;
+    internal unsafe static delegate*<void>* __onexitbegin_m;
 
     [FixedAddressValueType]
-    internal unsafe static delegate*<void>* kb;
+    internal unsafe static delegate*<void>* __onexitend_m;
 
     [FixedAddressValueType]
-    internal static ulong jy;
+    internal static ulong __exit_list_size;
 
     /// <summary>The start, as a C++/CLI module constructor does it.</summary>
     [ModuleInitializer]
@@ -63,7 +63,7 @@ internal partial class Module1
 
     /// <summary>The module has a per-process part to start: its exit list.</summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool mq()
+    internal static bool HasPerProcess()
     {
         return true;
     }
@@ -73,21 +73,21 @@ internal partial class Module1
     /// that need none.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool mr()
+    internal static bool HasNative()
     {
         return false;
     }
 
-    internal static void mu()
+    internal static void InitializePerProcess()
     {
         _initatexit_m();
-        hn = true;
+        PerProcessInitialized = true;
     }
 
-    internal unsafe static void ni(LanguageSupport* t)
+    internal unsafe static void InitializeModule(LanguageSupport* t)
     {
         InitProgress = Progress.Started;
-        if (ShouldUninitialize())
+        if (NeedsInitialization())
         {
             InitializeDefaultAppDomain(t);
         }
@@ -101,17 +101,17 @@ internal partial class Module1
         UnloadRegistered = 1;
         ExitEndProgress = Progress.Finished;
         InitEndProgress = Progress.Finished;
-        hl = true;
+        ModuleLoaded = true;
     }
 
-    internal unsafe static void nl()
+    internal unsafe static void UninitializePerProcess()
     {
         ShutdownNativeRuntime(null);
     }
 
     internal unsafe static void _exit_callback()
     {
-        RunExitList(ref jx, ref kb, ref jy);
+        RunExitList(ref __onexitbegin_m, ref __onexitend_m, ref __exit_list_size);
     }
 
     internal unsafe static void _app_exit_callback()
@@ -144,7 +144,7 @@ internal partial class Module1
     }
 
     /// <summary>Stores the native lock's object, allocating its handle when there is none.</summary>
-    internal unsafe static void ny(object value)
+    internal unsafe static void SetLockObject(object value)
     {
         if (ManagedHandleCookie == null)
         {
@@ -158,14 +158,14 @@ internal partial class Module1
     }
 
     /// <summary>The native lock's object, or null when there is no handle.</summary>
-    internal static object nz()
+    internal static object GetLockObject()
     {
         ValueType handle = GetManagedHandleValue();
         return handle == null ? null : ((GCHandle)handle).Target;
     }
 
     /// <summary>Frees the native lock's handle and clears the cookie.</summary>
-    internal unsafe static void oa()
+    internal unsafe static void FreeLockObject()
     {
         ValueType handle = GetManagedHandleValue();
         if (handle != null)

@@ -273,10 +273,10 @@ internal partial class Module1
 
     [SecuritySafeCritical]
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool ShouldUninitialize()
+    internal static bool NeedsInitialization()
     {
         int result;
-        if ((mq() && !hn) || (mr() && !ht && __scrt_current_native_startup_state == __scrt_native_startup_state.__scrt_native_startup_not_started))
+        if ((HasPerProcess() && !PerProcessInitialized) || (HasNative() && !NativeInitialized && __scrt_current_native_startup_state == __scrt_native_startup_state.__scrt_native_startup_not_started))
         {
             result = 1;
         }
@@ -291,7 +291,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsLoaded()
     {
-        return hl;
+        return ModuleLoaded;
     }
 
     internal static void ClearUnloadRegistered()
@@ -334,7 +334,7 @@ internal partial class Module1
     {
         // Set before the step runs, so a failure during it reports this message.
         SetHandleTarget((LongBlock8*)t, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-        mu();
+        InitializePerProcess();
     }
 
     [SecurityCritical]
@@ -356,17 +356,17 @@ internal partial class Module1
     internal unsafe static int ShutdownNativeRuntime(void* cookie)
     {
         _exit_callback();
-        hn = false;
-        // _cexit runs only when hq is set; clearing hq and resetting the startup state means a
-        // second shutdown skips it.
-        if (hq)
+        PerProcessInitialized = false;
+        // _cexit runs only when NativeStartedByModule is set; clearing it and resetting the startup
+        // state means a second shutdown skips it.
+        if (NativeStartedByModule)
         {
             _cexit();
             __scrt_current_native_startup_state = __scrt_native_startup_state.__scrt_native_startup_not_started;
-            hq = false;
+            NativeStartedByModule = false;
         }
 
-        ht = false;
+        NativeInitialized = false;
         return 0;
     }
 
@@ -379,12 +379,13 @@ internal partial class Module1
         // caller through until ClearUnloadGuard resets the guard.
         if (UnloadRegistered != 0 && Interlocked.Exchange(ref UnloadGuard, 1) == 0)
         {
-            // Only the caller that brings ho to zero calls nl, and only after RunAppExit has run.
-            bool lastReference = Interlocked.Decrement(ref ho) == 0;
+            // Only the caller that brings LoadCount to zero calls UninitializePerProcess, and only
+            // after RunAppExit has run.
+            bool lastReference = Interlocked.Decrement(ref LoadCount) == 0;
             RunAppExit();
             if ((byte)(lastReference ? 1 : 0) != 0)
             {
-                nl();
+                UninitializePerProcess();
             }
         }
     }
@@ -398,11 +399,11 @@ internal partial class Module1
         // one instead of replacing it.
         try
         {
-            bool lastReference = Interlocked.Decrement(ref ho) == 0;
+            bool lastReference = Interlocked.Decrement(ref LoadCount) == 0;
             RunAppExit();
             if (lastReference)
             {
-                nl();
+                UninitializePerProcess();
             }
         }
         catch (Exception nestedException)
@@ -442,11 +443,11 @@ internal partial class Module1
             }
             finally
             {
-                Interlocked.Increment(ref ho);
+                Interlocked.Increment(ref LoadCount);
                 incremented = true;
             }
 
-            ni(t);
+            InitializeModule(t);
         }
         catch (Exception nestedException)
         {
@@ -531,10 +532,10 @@ internal partial class Module1
     [SecurityCritical]
     internal unsafe static void StoreManagedHandle(object value)
     {
-        // The cookie is cleared before ny runs, so GetManagedHandleValue returns null in the
+        // The cookie is cleared before SetLockObject runs, so GetManagedHandleValue returns null in the
         // meantime.
         ManagedHandleCookie = null;
-        ny(value);
+        SetLockObject(value);
     }
 
     [DebuggerStepThrough]
@@ -543,7 +544,7 @@ internal partial class Module1
     internal unsafe static bool HasManagedHandle()
     {
         int result;
-        if (nz() == null)
+        if (GetLockObject() == null)
         {
             result = 0;
         }
@@ -574,12 +575,12 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal static void DecrementNativeLock()
     {
-        // Each increment must be matched by one decrement; oa is called only when the depth
+        // Each increment must be matched by one decrement; FreeLockObject is called only when the depth
         // returns to exactly zero.
         NativeLockDepth--;
         if (NativeLockDepth == 0)
         {
-            oa();
+            FreeLockObject();
         }
     }
 
@@ -588,14 +589,14 @@ internal partial class Module1
     internal static void EnterHandleMonitor()
     {
         // Monitor.Enter rejects null, which is why TryEnterHandleLock checks for a handle first.
-        Monitor.Enter(nz());
+        Monitor.Enter(GetLockObject());
     }
 
     [SecurityCritical]
     [DebuggerStepThrough]
     internal unsafe static void ExitHandleMonitor()
     {
-        Monitor.Exit(nz());
+        Monitor.Exit(GetLockObject());
     }
 
     [DebuggerStepThrough]
@@ -661,9 +662,9 @@ internal partial class Module1
             // The block is stored encoded and must pass through DecodePointer before use. 32 slots
             // of 8-byte pointers fill the 256 bytes, and begin equal to end means the list is
             // empty.
-            jx = (delegate*<void>*)EncodePointer(intptr.ToPointer());
-            kb = jx;
-            jy = 32uL;
+            __onexitbegin_m = (delegate*<void>*)EncodePointer(intptr.ToPointer());
+            __onexitend_m = __onexitbegin_m;
+            __exit_list_size = 32uL;
             result = 1;
         }
 

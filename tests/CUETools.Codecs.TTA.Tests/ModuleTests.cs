@@ -13,14 +13,14 @@ public class ModuleTests
         new EncoderSettings();
         Assert.True(Module1.IsLoaded());
         Assert.Equal(1, Module1.UnloadRegistered);
-        Assert.True(Module1.jx != null && Module1.__onexitbegin_app_domain != null && Module1.ManagedHandleCookie != null);
-        Assert.Equal((32uL, 32uL, 2), (Module1.jy, Module1.__exit_list_size_app_domain, Module1.NativeLockDepth));
+        Assert.True(Module1.__onexitbegin_m != null && Module1.__onexitbegin_app_domain != null && Module1.ManagedHandleCookie != null);
+        Assert.Equal((32uL, 32uL, 2), (Module1.__exit_list_size, Module1.__exit_list_size_app_domain, Module1.NativeLockDepth));
 
         // What the process-exit handler does; a second run is a no-op.
         Module1.OnUnloadEvent(null, EventArgs.Empty);
         Module1.OnUnloadEvent(null, EventArgs.Empty);
-        Assert.True(Module1.jx == null && Module1.__onexitbegin_app_domain == null && Module1.ManagedHandleCookie == null);
-        Assert.Equal((0, 0, false), (Module1.ho, Module1.NativeLockDepth, Module1.hn));
+        Assert.True(Module1.__onexitbegin_m == null && Module1.__onexitbegin_app_domain == null && Module1.ManagedHandleCookie == null);
+        Assert.Equal((0, 0, false), (Module1.LoadCount, Module1.NativeLockDepth, Module1.PerProcessInitialized));
     }
 
     class WithoutKernel32 : AssemblyLoadContext
