@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using c;
+using CrtImplementationDetails;
 
 /// <summary>
 /// The members that Module1's start, unload and exit lists use, and the start itself.

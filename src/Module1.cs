@@ -14,8 +14,8 @@ using System.Runtime.Versioning;
 using System.Security;
 using System.Security.Permissions;
 using System.Threading;
-using b;
-using c;
+using CppImplementationDetails;
+using CrtImplementationDetails;
 using std;
 
 internal partial class Module1

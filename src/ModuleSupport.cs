@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 
 // The types that Module1 uses for its start and unload: the runtime's implementation details, in
 // the namespaces that Module1's code names.
-namespace b
+namespace CppImplementationDetails
 {
     [StructLayout(LayoutKind.Sequential, Size = 8)]
     internal struct LongBlock8
@@ -11,7 +11,7 @@ namespace b
     }
 }
 
-namespace c
+namespace CrtImplementationDetails
 {
     internal class ModuleLoadException : Exception
     {
@@ -52,7 +52,7 @@ namespace c
     /// <summary>The load's state; it begins with its 8-byte handle cell.</summary>
     internal struct LanguageSupport
     {
-        internal b.LongBlock8 HandleCell;
+        internal CppImplementationDetails.LongBlock8 HandleCell;
     }
 
     internal enum Progress

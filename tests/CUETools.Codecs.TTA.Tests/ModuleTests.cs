@@ -1,7 +1,7 @@
 using System;
 using System.Reflection;
 using System.Runtime.Loader;
-using c;
+using CrtImplementationDetails;
 using CUETools.Codecs.TTA;
 using Xunit;
 
