@@ -77,28 +77,28 @@ internal partial class Module1
 
     [DllImport("ttalib")]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern TTALib.TTAWriter* TTAWriterConstruct(TTALib.TTAWriter* p0, void* p1, int p2, ushort p3, ushort p4, ushort p5, uint p6, uint p7);
+    internal unsafe static extern TTALib.TTAWriter* TTAWriterConstruct(TTALib.TTAWriter* writer, void* handle, int offset, ushort format, ushort channels, ushort bitsPerSample, uint sampleRate, uint sampleCount);
 
     [SuppressUnmanagedCodeSecurity]
     [DllImport("ttalib")]
-    internal unsafe static extern void TTAWriterDestruct(TTALib.TTAWriter* p0);
+    internal unsafe static extern void TTAWriterDestruct(TTALib.TTAWriter* writer);
 
     [SuppressUnmanagedCodeSecurity]
     [DllImport("ttalib")]
     [return: MarshalAs(UnmanagedType.U1)]
-    internal unsafe static extern bool TTAWriterProcess(TTALib.TTAWriter* p0, int* p1, int p2);
+    internal unsafe static extern bool TTAWriterProcess(TTALib.TTAWriter* writer, int* samples, int count);
 
     [DllImport("ttalib")]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern TTALib.TTAReader* TTAReaderConstruct(TTALib.TTAReader* p0, void* p1);
+    internal unsafe static extern TTALib.TTAReader* TTAReaderConstruct(TTALib.TTAReader* reader, void* handle);
 
     [SuppressUnmanagedCodeSecurity]
     [DllImport("ttalib")]
-    internal unsafe static extern void TTAReaderDestruct(TTALib.TTAReader* p0);
+    internal unsafe static extern void TTAReaderDestruct(TTALib.TTAReader* reader);
 
     [SuppressUnmanagedCodeSecurity]
     [DllImport("ttalib")]
-    internal unsafe static extern int TTAReaderGetBlock(TTALib.TTAReader* p0, int** p1);
+    internal unsafe static extern int TTAReaderGetBlock(TTALib.TTAReader* reader, int** block);
 
     [DllImport("msvcrt.dll", ExactSpelling = false, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
@@ -122,7 +122,7 @@ internal partial class Module1
 
     [DllImport("ttalib")]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe static extern void delete(void* p0, ulong p1);
+    internal unsafe static extern void delete(void* ptr, ulong size);
 
     [DllImport("msvcrt.dll", ExactSpelling = false, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
@@ -134,7 +134,7 @@ internal partial class Module1
 
     [SuppressUnmanagedCodeSecurity]
     [DllImport("ttalib")]
-    internal unsafe static extern void* @new(ulong p0);
+    internal unsafe static extern void* @new(ulong size);
 
     [SuppressUnmanagedCodeSecurity]
     [DllImport("msvcrt.dll", ExactSpelling = false, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
@@ -184,7 +184,7 @@ internal partial class Module1
     [DllImport("msvcrt.dll", ExactSpelling = false, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     internal unsafe static extern void** __current_exception();
 
-    internal static unsafe void* PlacementAllocate(ulong __unnamed000, void* _Where, __clr_placement_new_t __unnamed002)
+    internal static unsafe void* PlacementAllocate(ulong size, void* _Where, __clr_placement_new_t placement)
     {
         // Placement form: no memory is obtained and the size is ignored; the object is built at
         // _Where.
@@ -202,24 +202,24 @@ internal partial class Module1
         return t;
     }
 
-    internal unsafe static void* DisposeReader(TTALib.TTAReader* t, uint A_0)
+    internal unsafe static void* DisposeReader(TTALib.TTAReader* t, uint flags)
     {
         TTAReaderDestruct(t);
-        // Bit 0 of A_0 chooses whether the memory is freed after destruction; without it the
+        // Bit 0 of flags chooses whether the memory is freed after destruction; without it the
         // object is only destructed. The returned pointer is dangling when the bit was set.
-        if ((A_0 & 1) != 0)
+        if ((flags & 1) != 0)
         {
             delete(t, 107uL);
         }
         return t;
     }
 
-    internal unsafe static void* DisposeWriter(TTALib.TTAWriter* t, uint A_0)
+    internal unsafe static void* DisposeWriter(TTALib.TTAWriter* t, uint flags)
     {
         TTAWriterDestruct(t);
         // Same rule as DisposeReader: bit 0 decides whether the destructed writer's memory is also
         // freed.
-        if ((A_0 & 1) != 0)
+        if ((flags & 1) != 0)
         {
             delete(t, 118uL);
         }
@@ -373,7 +373,7 @@ internal partial class Module1
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
     [PrePrepareMethod]
     [SecurityCritical]
-    internal static void OnUnloadEvent(object A_0, EventArgs A_1)
+    internal static void OnUnloadEvent(object sender, EventArgs e)
     {
         // Runs only when unload handling is registered, and the exchange lets just the first
         // caller through until ClearUnloadGuard resets the guard.
@@ -473,13 +473,13 @@ internal partial class Module1
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal unsafe static LongBlock8* SetHandleTarget(LongBlock8* t, string A_1)
+    internal unsafe static LongBlock8* SetHandleTarget(LongBlock8* t, string message)
     {
         // The first eight bytes at t hold a GCHandle as a 64-bit value; AllocGcHandle must have
         // filled them first.
         IntPtr intPtr = new IntPtr(*(long*)t);
         GCHandle gCHandle = (GCHandle)intPtr;
-        gCHandle.Target = A_1;
+        gCHandle.Target = message;
         return t;
     }
 

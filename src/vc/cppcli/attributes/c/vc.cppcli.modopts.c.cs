@@ -9,7 +9,7 @@ namespace vc.cppcli.attributes.c
         /// <summary>
         /// The argument is accepted but never stored, so the attribute carries no value.
         /// </summary>
-        public CppInlineNamespaceAttribute(string A_0)
+        public CppInlineNamespaceAttribute(string name)
         {
 
         }
