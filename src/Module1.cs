@@ -267,7 +267,6 @@ internal partial class Module1
     internal unsafe static int ReturnZeroCallback(void* cookie)
     {
         // The cookie is ignored and the result is always 0.
-        GC.KeepAlive(int.MaxValue);
         return 0;
     }
 
@@ -275,17 +274,8 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool NeedsInitialization()
     {
-        int result;
-        if ((HasPerProcess() && !PerProcessInitialized) || (HasNative() && !NativeInitialized && __scrt_current_native_startup_state == __scrt_native_startup_state.__scrt_native_startup_not_started))
-        {
-            result = 1;
-        }
-        else
-        {
-            result = 0;
-        }
-
-        return (byte)result != 0;
+        return (HasPerProcess() && !PerProcessInitialized)
+            || (HasNative() && !NativeInitialized && __scrt_current_native_startup_state == __scrt_native_startup_state.__scrt_native_startup_not_started);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -383,7 +373,7 @@ internal partial class Module1
             // after RunAppExit has run.
             bool lastReference = Interlocked.Decrement(ref LoadCount) == 0;
             RunAppExit();
-            if ((byte)(lastReference ? 1 : 0) != 0)
+            if (lastReference)
             {
                 UninitializePerProcess();
             }
@@ -543,17 +533,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal unsafe static bool HasManagedHandle()
     {
-        int result;
-        if (GetLockObject() == null)
-        {
-            result = 0;
-        }
-        else
-        {
-            result = 1;
-        }
-
-        return (byte)result != 0;
+        return GetLockObject() != null;
     }
 
     [SecurityCritical]
@@ -653,10 +633,9 @@ internal partial class Module1
     [SecurityCritical]
     internal unsafe static int _initatexit_m()
     {
-        bool expected = true;
         int result = 0;
         // Returns 0 without allocating when no managed handle exists after the lock is taken.
-        if (IncrementLockAndCheck() == expected)
+        if (IncrementLockAndCheck())
         {
             System.IntPtr intptr = Marshal.AllocHGlobal(256);
             // The block is stored encoded and must pass through DecodePointer before use. 32 slots
@@ -675,8 +654,7 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal unsafe static int _initatexit_app_domain()
     {
-        bool expected = true;
-        if (IncrementLockAndCheck() == expected)
+        if (IncrementLockAndCheck())
         {
             System.IntPtr intptr = Marshal.AllocHGlobal(256);
             // Same layout as _initatexit_m: 256 bytes for 32 encoded pointer slots, begin equal to

@@ -41,9 +41,7 @@ namespace CUETools.Codecs.TTA
         {
             get
             {
-                Type result = typeof(AudioDecoder);
-                GC.KeepAlive(this);
-                return result;
+                return typeof(AudioDecoder);
             }
         }
 
@@ -135,11 +133,9 @@ namespace CUETools.Codecs.TTA
                 {
                     // Converted to double first so the division keeps fractions: 66150 samples at
                     // 44100 Hz give 1.5 seconds.
-                    double lengthT = Length;
-                    result = TimeSpan.FromSeconds(lengthT / PCM.SampleRate);
+                    result = TimeSpan.FromSeconds((double)Length / PCM.SampleRate);
                 }
 
-                GC.KeepAlive(this);
                 return result;
             }
         }
@@ -159,8 +155,7 @@ namespace CUETools.Codecs.TTA
                 // Samples already handed out are those decoded up to _sampleOffset minus what is
                 // still unread in the buffer. Example: offset 600, buffer length 200, buffer
                 // offset 50 gives 450.
-                long result = _sampleOffset - _bufferLength + _bufferOffset;
-                return result;
+                return _sampleOffset - _bufferLength + _bufferOffset;
             }
             set
             {
@@ -193,20 +188,17 @@ namespace CUETools.Codecs.TTA
         {
             // Each resource is destroyed and its field cleared, so calling Close again, from
             // Dispose or ReleaseOnFinalize, does nothing.
-            TTALib.TTAReader* ttaReader = _ttaReader;
-            if (ttaReader != null)
+            if (_ttaReader != null)
             {
-                TTALib.TTAReader* ptr = ttaReader;
                 // The reader's destructor runs before its memory is released.
-                Module1.TTAReaderDestruct(ptr);
-                Module1.delete(ptr, 107uL);
+                Module1.TTAReaderDestruct(_ttaReader);
+                Module1.delete(_ttaReader, 107uL);
                 _ttaReader = null;
             }
 
-            Stream iO = _IO;
-            if (iO != null)
+            if (_IO != null)
             {
-                iO.Close();
+                _IO.Close();
                 _IO = null;
             }
         }
@@ -288,7 +280,6 @@ namespace CUETools.Codecs.TTA
         {
             Dispose(disposing: true);
             GC.SuppressFinalize(this);
-            GC.KeepAlive(this);
         }
     }
 }

@@ -51,7 +51,7 @@ namespace CUETools.Codecs.TTA
         AudioPCMConfig pcm;
         int blockSize;
         int padding;
-    };
+    }
 
     public unsafe partial class AudioEncoder : IAudioDest
     {
@@ -80,8 +80,6 @@ namespace CUETools.Codecs.TTA
             {
             }
             File.Delete(_path);
-            // Keeps this encoder reachable until the file deletion has finished.
-            GC.KeepAlive(this);
         }
 
         public virtual long FinalSampleCount
