@@ -457,8 +457,8 @@ internal partial class Module1
     {
         // Returns the string last stored by SetHandleTarget; the handle must not have been freed.
         IntPtr intPtr = new IntPtr(*(long*)t);
-        GCHandle gCHandle = (GCHandle)intPtr;
-        return (string)gCHandle.Target;
+        GCHandle handle = (GCHandle)intPtr;
+        return (string)handle.Target;
     }
 
     [SecurityCritical]
@@ -468,8 +468,8 @@ internal partial class Module1
         // The first eight bytes at t hold a GCHandle as a 64-bit value; AllocGcHandle must have
         // filled them first.
         IntPtr intPtr = new IntPtr(*(long*)t);
-        GCHandle gCHandle = (GCHandle)intPtr;
-        gCHandle.Target = message;
+        GCHandle handle = (GCHandle)intPtr;
+        handle.Target = message;
         return t;
     }
 
@@ -478,9 +478,9 @@ internal partial class Module1
     internal unsafe static void FreeGcHandle(LongBlock8* t)
     {
         IntPtr intPtr = new IntPtr(*(long*)t);
-        GCHandle gCHandle = (GCHandle)intPtr;
+        GCHandle handle = (GCHandle)intPtr;
         // The slot is zeroed after freeing so the released handle value is not read back as live.
-        gCHandle.Free();
+        handle.Free();
         *(long*)t = 0L;
     }
 
