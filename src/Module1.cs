@@ -301,22 +301,22 @@ internal partial class Module1
 
     internal static void ClearInitProgress()
     {
-        InitProgress = (Progress)0;
+        InitProgress = Progress.NotStarted;
     }
 
     internal static void ClearExitBeginProgress()
     {
-        ExitBeginProgress = (Progress)0;
+        ExitBeginProgress = Progress.NotStarted;
     }
 
     internal static void ClearInitEndProgress()
     {
-        InitEndProgress = (Progress)0;
+        InitEndProgress = Progress.NotStarted;
     }
 
     internal static void ClearExitEndProgress()
     {
-        ExitEndProgress = (Progress)0;
+        ExitEndProgress = Progress.NotStarted;
     }
 
     [SecuritySafeCritical]
