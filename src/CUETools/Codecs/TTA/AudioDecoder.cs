@@ -191,8 +191,7 @@ namespace CUETools.Codecs.TTA
             if (_ttaReader != null)
             {
                 // The reader's destructor runs before its memory is released.
-                Module1.TTAReaderDestruct(_ttaReader);
-                Module1.delete(_ttaReader, 107uL);
+                Module1.DisposeReader(_ttaReader, 1);
                 _ttaReader = null;
             }
 
